@@ -33,6 +33,7 @@ namespace Touch_InCall_Screen_Tweak
         /// CreateProcess writes the new process and thread handles and ids into this object; Run
         /// reads back only the two handles, to wait on the process and then close both.
         /// </summary>
+        [StructLayout(LayoutKind.Sequential)]
         public class ProcessInfo
         {
             public IntPtr ProcessHandle;

@@ -160,6 +160,7 @@ namespace Touch_InCall_Screen_Tweak
 			public bool DisableAutoLock;
 		}
 
+        [StructLayout(LayoutKind.Sequential)]
         public class SYSTEM_POWER_STATUS_EX
         {
             public byte ACLineStatus = 0;
@@ -581,7 +582,7 @@ namespace Touch_InCall_Screen_Tweak
             {
                 WriteLog(String.Format("Resetting Device Lock to {0}", autoDeviceLockEnable));
 
-                RegistryKey myKey = Registry.CurrentUser.OpenSubKey("\\ControlPanel\\Backlight", true);
+                RegistryKey myKey = Registry.CurrentUser.OpenSubKey("ControlPanel\\Backlight", true);
                 myKey.SetValue("AutoDeviceLockEnable", autoDeviceLockEnable);
 
                 myKey.Close();
@@ -600,7 +601,7 @@ namespace Touch_InCall_Screen_Tweak
             {
                 WriteLog("Disabling Auto Device Lock...");
 
-                RegistryKey myKey = Registry.CurrentUser.OpenSubKey("\\ControlPanel\\Backlight", true);
+                RegistryKey myKey = Registry.CurrentUser.OpenSubKey("ControlPanel\\Backlight", true);
                 autoDeviceLockEnabled = Convert.ToInt32(myKey.GetValue("AutoDeviceLockEnable"));
                 myKey.SetValue("AutoDeviceLockEnable", 0);
 
@@ -808,7 +809,7 @@ namespace Touch_InCall_Screen_Tweak
 
             if (_phoneInfoKey == null)
             {
-                _phoneInfoKey = Registry.LocalMachine.OpenSubKey(@"\System\State\Phone");
+                _phoneInfoKey = Registry.LocalMachine.OpenSubKey(@"System\State\Phone");
             }
 
             phoneCallInProgress = ((0x20000000 & (int)_phoneInfoKey.GetValue("Status")) == 0x20000000);
@@ -822,7 +823,7 @@ namespace Touch_InCall_Screen_Tweak
 
             if (_phoneInfoKey == null)
             {
-                _phoneInfoKey = Registry.LocalMachine.OpenSubKey(@"\System\State\Phone");
+                _phoneInfoKey = Registry.LocalMachine.OpenSubKey(@"System\State\Phone");
             }
 
             phoneCallIncoming = ((0x00010000 & (int)_phoneInfoKey.GetValue("Status")) == 0x00010000);
@@ -836,7 +837,7 @@ namespace Touch_InCall_Screen_Tweak
 
             if (_phoneInfoKey == null)
             {
-                _phoneInfoKey = Registry.LocalMachine.OpenSubKey(@"\System\State\Phone");
+                _phoneInfoKey = Registry.LocalMachine.OpenSubKey(@"System\State\Phone");
             }
 
             bool hookState = ((0x00020000 & (int)_phoneInfoKey.GetValue("Status")) == 0x00020000);
@@ -978,7 +979,7 @@ namespace Touch_InCall_Screen_Tweak
 
             try
             {
-                RegistryKey hardwareKey = Registry.LocalMachine.OpenSubKey(@"\System\State\Hardware", false);
+                RegistryKey hardwareKey = Registry.LocalMachine.OpenSubKey(@"System\State\Hardware", false);
 
                 switch (Convert.ToInt32(hardwareKey.GetValue("Speaker")))
                 {
@@ -1011,7 +1012,7 @@ namespace Touch_InCall_Screen_Tweak
 
             try
             {
-                RegistryKey stateKey = Registry.LocalMachine.OpenSubKey(@"\System\State", false);
+                RegistryKey stateKey = Registry.LocalMachine.OpenSubKey(@"System\State", false);
 
                 WriteLog(String.Format("Lock = {0}", stateKey.GetValue("Lock")));
 
@@ -1067,7 +1068,7 @@ namespace Touch_InCall_Screen_Tweak
 
             try
             {
-                RegistryKey hardwareKey = Registry.LocalMachine.OpenSubKey(@"\System\State\Hardware", false);
+                RegistryKey hardwareKey = Registry.LocalMachine.OpenSubKey(@"System\State\Hardware", false);
                 int bluetoothData = Convert.ToInt32(hardwareKey.GetValue("Bluetooth"));
 
                 if ((bluetoothData & 0x10) == 0x10)
