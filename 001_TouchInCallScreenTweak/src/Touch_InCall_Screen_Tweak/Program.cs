@@ -532,7 +532,7 @@ namespace Touch_InCall_Screen_Tweak
 					{
 						if (GetScreenState() == DeviceStates.On)
 						{
-							ScreenOff("Turned screen off following a Bluetooth call");
+							ScreenOff("Turned screen off following a Bluetooth call", true);
 
 							break;
 						}
@@ -1148,9 +1148,14 @@ namespace Touch_InCall_Screen_Tweak
 
         private static DeviceStates ScreenOff(string logMessage)
         {
+            return ScreenOff(logMessage, false);
+        }
+
+        private static DeviceStates ScreenOff(string logMessage, bool justDoIt)
+        {
             int start = Environment.TickCount;
 
-            if (ApplicationShouldBeActive())
+            if (justDoIt || ApplicationShouldBeActive())
             {
                 SetSystemPowerState(null, (int)PowerState.POWER_STATE_IDLE, POWER_FORCE);
                 WriteLog(logMessage);
