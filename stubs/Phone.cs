@@ -38,7 +38,7 @@ namespace PhoneStandIn
         static extern void phone_mains(int on);
 
         [DllImport("libphone.so")]
-        static extern int phone_process(string name, string caption, int id);
+        static extern void phone_process(string name, string caption, int id);
 
         // Kept in a field so that the delegate the native library calls is never collected.
         static readonly SpeakerHandler _speakerHandler = MirrorSpeaker;
@@ -109,7 +109,9 @@ namespace PhoneStandIn
                 case "set":
                     int number;
 
-                    SetValue(words[1], words[2], int.TryParse(words[3], out number) ? (object)number : words[3]);
+                    string value = String.Join(" ", words, 3, words.Length - 3);
+
+                    SetValue(words[1], words[2], int.TryParse(value, out number) ? (object)number : value);
                     break;
                 case "get":
                     Console.WriteLine("{0} = {1}", words[2], OpenKey(words[1]).GetValue(words[2]));
