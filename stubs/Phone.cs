@@ -108,7 +108,6 @@ namespace PhoneStandIn
                     break;
                 case "set":
                     int number;
-
                     string value = String.Join(" ", words, 3, words.Length - 3);
 
                     SetValue(words[1], words[2], int.TryParse(value, out number) ? (object)number : value);

@@ -32,7 +32,6 @@ struct process
 };
 
 static int screen_on = 1;
-static int speaker = 0;
 static short tilt[3];
 static int luminance = 255;
 static int mains = 0;
@@ -82,10 +81,9 @@ void phone_set_speaker_handler(void (*handler)(int))
     speaker_handler = handler;
 }
 
+/* The speakerphone's state lives where the phone keeps it: the handler mirrors it into the registry. */
 void phone_speaker(int on)
 {
-    speaker = on;
-
     if (speaker_handler != NULL)
     {
         speaker_handler(on);
@@ -337,7 +335,6 @@ int TerminateProcess(intptr_t handle, uint32_t exitCode)
 
 intptr_t CreateToolhelp32Snapshot(uint32_t flags, uint32_t id)
 {
-    snapshot_position = 0;
     return 1;
 }
 
