@@ -358,7 +358,7 @@ int Process32Next(intptr_t handle, uint8_t *entry)
     memcpy(entry + 20, &threads, 4);
     memset(entry + 36, 0, MAX_PATH * 2);
 
-    for (int index = 0; process->name[index] != 0 && index < MAX_PATH / 2 - 1; index++)
+    for (int index = 0; process->name[index] != 0; index++)
     {
         entry[36 + index * 2] = (uint8_t)process->name[index];
     }

@@ -107,9 +107,9 @@ namespace Touch_InCall_Screen_Tweak
                 th32ParentProcessID = GetUInt(aData, ParentProcessIDOffset);
                 pcPriClassBase = GetUInt(aData, PriClassBaseOffset);
                 dwFlags = GetUInt(aData, dwFlagsOffset);
-                // Decodes 260 bytes from ExeFileOffset as UTF-16, so the string keeps any NUL
-                // padding that follows the name, which Name trims off.
-                szExeFile = GetString(aData, ExeFileOffset, MAX_PATH);
+                // Decodes the whole 520-byte path field from ExeFileOffset as UTF-16, so the string
+                // keeps any NUL padding that follows the name, which Name trims off.
+                szExeFile = GetString(aData, ExeFileOffset, MAX_PATH * 2);
                 th32MemoryBase = GetUInt(aData, MemoryBaseOffset);
                 th32AccessKey = GetUInt(aData, AccessKeyOffset);
             }
@@ -424,8 +424,9 @@ namespace Touch_InCall_Screen_Tweak
                 }
                 catch (Exception ex)
                 {
-                    // Any error during the walk is rethrown as a plain Exception that carries only
-                    // the original message.
+                    // Any error during the walk closes the snapshot and is rethrown as a plain
+                    // Exception that carries only the original message.
+                    CloseToolhelp32Snapshot(handle);
                     throw new Exception("Exception: " + ex.Message);
                 }
 
