@@ -43,6 +43,7 @@ namespace ResourceLoading
                     {
                         resourceKeys.Add(enumerator.Key, null);
                     }
+                    resourceSet.Close();
                     if (resourceKeys.Count != 0)
                     {
                         int index;
