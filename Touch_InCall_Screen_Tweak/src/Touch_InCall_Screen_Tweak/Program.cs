@@ -246,8 +246,8 @@ namespace Touch_InCall_Screen_Tweak
 
 				int sensorAwakeNotificationCount = 0;
 
-				AssemblyName appVersion = Assembly.GetExecutingAssembly().GetName();
-				_appName = appVersion.Name;
+				AssemblyName assemblyName = Assembly.GetExecutingAssembly().GetName();
+				_appName = assemblyName.Name;
 				_exeFilename = String.Format("{0}.exe", _appName);
 				_settings = PopulateSettings();
 
@@ -262,7 +262,7 @@ namespace Touch_InCall_Screen_Tweak
 
 				bool setPowerPoliciesApplied = PowerPolicyNotify(0x03, 1);
 
-				Version currentVersion = appVersion.Version;
+				Version currentVersion = assemblyName.Version;
 
 				if (PhoneCallTalking())
 				{
@@ -313,12 +313,12 @@ namespace Touch_InCall_Screen_Tweak
 				GetSystemPowerState(currPowerStateString, currPowerStateString.Capacity, out currPowerState);
 				WriteLog(String.Format("Initial power state = {0} ({1})", currPowerState.ToString("X"), currPowerState.ToString()));
 
-				DeviceStates initialScreenState = GetScreenState();
+				DeviceStates currentScreenState = GetScreenState();
 
-				WriteLog(String.Format("Initial screen state = {0}", initialScreenState.ToString()));
+				WriteLog(String.Format("Initial screen state = {0}", currentScreenState.ToString()));
 
-				DeviceStates initialSpeakphoneState = DeviceStates.Off;
-				PhoneStates phoneState = GetPhoneState(gSensor, lightSensor, initialScreenState);
+				DeviceStates currentSpeakerphoneState = DeviceStates.Off;
+				PhoneStates phoneState = GetPhoneState(gSensor, lightSensor, currentScreenState);
 				long lastRunLoopTicks = DateTime.Now.Ticks;
 				int autoDeviceLockEnabled = 0;
 
@@ -340,18 +340,18 @@ namespace Touch_InCall_Screen_Tweak
 					lastRunLoopTicks = DateTime.Now.Ticks;
 
 					DeviceStates observedScreenState = GetScreenState();
-					PhoneStates observedPhoneState = GetPhoneState(gSensor, lightSensor, initialScreenState);
+					PhoneStates observedPhoneState = GetPhoneState(gSensor, lightSensor, currentScreenState);
 					DeviceStates screenStateFromNotice = DeviceStates.Unknown;
 
-					if (initialScreenState != observedScreenState)
+					if (currentScreenState != observedScreenState)
 					{
 						sensorAwakeNotificationCount++;
 
 						if ((sensorAwakeNotificationCount == 1) && _settings.IgnoreFirstScreenOff)
 						{
-							WriteLog(String.Format("Current screen state ({0}) doesn't match observed screen state ({1}) - ignoring as is first occurence", initialScreenState, observedScreenState));
+							WriteLog(String.Format("Current screen state ({0}) doesn't match observed screen state ({1}) - ignoring as is first occurence", currentScreenState, observedScreenState));
 
-							switch (initialScreenState)
+							switch (currentScreenState)
 							{
 								case DeviceStates.On :
 									screenStateFromNotice = DeviceStates.On;
@@ -365,13 +365,13 @@ namespace Touch_InCall_Screen_Tweak
 						}
 						else if (_behaviour != Behaviours.OverriddenScreen)
 						{
-							WriteLog(String.Format("Current screen state ({0}) doesn't match observed screen state ({1})", initialScreenState, observedScreenState));
+							WriteLog(String.Format("Current screen state ({0}) doesn't match observed screen state ({1})", currentScreenState, observedScreenState));
 
 							if ((observedScreenState == DeviceStates.On) && PhoneIncomingCall())
 							{
 								WriteLog("  - screen looks to have been switched on by incoming call, so ignore the change");
 
-								initialScreenState = observedScreenState;
+								currentScreenState = observedScreenState;
 							}
 							else
 							{
@@ -385,7 +385,7 @@ namespace Touch_InCall_Screen_Tweak
 					}
 					else if (_behaviour == Behaviours.OverriddenScreen)
 					{
-						WriteLog(String.Format("Current screen state ({0}) now matches observed screen state - resuming from overridden mode", initialScreenState));
+						WriteLog(String.Format("Current screen state ({0}) now matches observed screen state - resuming from overridden mode", currentScreenState));
 
 						_behaviour = GetDefaultBehaviour();
 					}
@@ -397,24 +397,24 @@ namespace Touch_InCall_Screen_Tweak
 							WriteLog("Override Mode has timed out");
 
 							_behaviour = GetDefaultBehaviour();
-							initialScreenState = GetScreenState();
+							currentScreenState = GetScreenState();
 						}
 					}
 
-					DeviceStates observedSpeakphoneState = GetSpeakerPhoneState();
+					DeviceStates observedSpeakerphoneState = GetSpeakerPhoneState();
 
-					if (initialSpeakphoneState != observedSpeakphoneState)
+					if (currentSpeakerphoneState != observedSpeakerphoneState)
 					{
 						if (_behaviour != Behaviours.OverriddenSpeakerphone)
 						{
-							WriteLog(String.Format("Current speakerphone state ({0}) doesn't match observed speakerphone state ({1}) - entering overridden mode", initialSpeakphoneState, observedSpeakphoneState));
+							WriteLog(String.Format("Current speakerphone state ({0}) doesn't match observed speakerphone state ({1}) - entering overridden mode", currentSpeakerphoneState, observedSpeakerphoneState));
 
 							_behaviour = Behaviours.OverriddenSpeakerphone;
 						}
 					}
 					else if (_behaviour == Behaviours.OverriddenSpeakerphone)
 					{
-						WriteLog(String.Format("Current speakerphone state ({0}) now matches observed speakerphone state - resuming from overridden mode", initialSpeakphoneState));
+						WriteLog(String.Format("Current speakerphone state ({0}) now matches observed speakerphone state - resuming from overridden mode", currentSpeakerphoneState));
 
 						_behaviour = GetDefaultBehaviour();
 					}
@@ -424,52 +424,52 @@ namespace Touch_InCall_Screen_Tweak
 						switch (observedPhoneState)
 						{
 							case PhoneStates.AgainstEarInDark:
-								if (initialScreenState != DeviceStates.Off)
+								if (currentScreenState != DeviceStates.Off)
 								{
-									initialScreenState = ScreenOff("Turned screen OFF because phone is against ear");
+									currentScreenState = ScreenOff("Turned screen OFF because phone is against ear");
 								}
 
 								if (GetSpeakerPhoneState() == DeviceStates.On)
 								{
 									WriteLog("Turned speakerphone OFF because phone is against ear");
 
-									initialSpeakphoneState = SwitchSpeakerPhoneOff();
+									currentSpeakerphoneState = SwitchSpeakerPhoneOff();
 								}
 
 								break;
 
 							case PhoneStates.InHand:
-								if (initialScreenState != DeviceStates.On)
+								if (currentScreenState != DeviceStates.On)
 								{
-									initialScreenState = ScreenOn("Turned screen ON because phone is in-hand");
+									currentScreenState = ScreenOn("Turned screen ON because phone is in-hand");
 								}
 
 								if ((_settings.SwitchSpeakerPhoneOff) && (GetSpeakerPhoneState() == DeviceStates.On))
 								{
 									WriteLog("Turned speakerphone OFF because phone is in-hand");
 
-									initialSpeakphoneState = SwitchSpeakerPhoneOff();
+									currentSpeakerphoneState = SwitchSpeakerPhoneOff();
 								}
 								else if ((_settings.SwitchSpeakerPhoneOn) && (GetSpeakerPhoneState() == DeviceStates.Off) && (GetBluetoothHeadsetState() == DeviceStates.Off))
 								{
 									WriteLog("Turned speakerphone ON because phone is in-hand");
 
-									initialSpeakphoneState = SwitchSpeakerPhoneOn();
+									currentSpeakerphoneState = SwitchSpeakerPhoneOn();
 								}
 
 								break;
 
 							case PhoneStates.FaceDown:
-								if (initialScreenState != DeviceStates.Off)
+								if (currentScreenState != DeviceStates.Off)
 								{
-									initialScreenState = ScreenOff("Turned screen OFF because phone is face down");
+									currentScreenState = ScreenOff("Turned screen OFF because phone is face down");
 								}
 
 								if ((_settings.SpeakerphoneOnFaceDown) && (GetSpeakerPhoneState() == DeviceStates.Off) && (GetBluetoothHeadsetState() == DeviceStates.Off))
 								{
 									WriteLog("Speakphone is off. Switching ON.");
 
-									initialSpeakphoneState = SwitchSpeakerPhoneOn();
+									currentSpeakerphoneState = SwitchSpeakerPhoneOn();
 								}
 
 								break;
@@ -477,20 +477,20 @@ namespace Touch_InCall_Screen_Tweak
 					}
 					else if ((_behaviour == Behaviours.AlwaysOn) && (observedScreenState != DeviceStates.On))
 					{
-						initialScreenState = ScreenOn("Turned screen ON due to Always on requirement");
+						currentScreenState = ScreenOn("Turned screen ON due to Always on requirement");
 					}
 					else if ((_behaviour == Behaviours.AlwaysOff) && (observedScreenState != DeviceStates.Off))
 					{
-						initialScreenState = ScreenOff("Turned screen OFF due to Always off requirement");
+						currentScreenState = ScreenOff("Turned screen OFF due to Always off requirement");
 					}
 
 					if (screenStateFromNotice != DeviceStates.Unknown)
 					{
 						observedScreenState = GetScreenState();
 
-						if (initialScreenState != observedScreenState)
+						if (currentScreenState != observedScreenState)
 						{
-							switch (initialScreenState)
+							switch (currentScreenState)
 							{
 								case DeviceStates.On:
 									if (screenStateFromNotice == DeviceStates.On)
