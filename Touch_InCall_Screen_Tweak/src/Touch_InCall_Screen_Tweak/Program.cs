@@ -260,7 +260,7 @@ namespace Touch_InCall_Screen_Tweak
 
 				Thread.CurrentThread.Priority = ThreadPriority.Highest;
 
-				bool setPowerPoliciesApplied = PowerPolicyNotify(0x03, 1);
+				bool setPowerPoliciesApplied = PowerPolicyNotify((int)PPN_Message.PPN_UNATTENDEDMODE, 1);
 
 				Version currentVersion = assemblyName.Version;
 
@@ -558,7 +558,7 @@ namespace Touch_InCall_Screen_Tweak
 					_phoneInfoKey.Close();
 				}
 
-				PowerPolicyNotify(0x03, 0);
+				PowerPolicyNotify((int)PPN_Message.PPN_UNATTENDEDMODE, 0);
 			}
 
 			catch (Exception ex)
