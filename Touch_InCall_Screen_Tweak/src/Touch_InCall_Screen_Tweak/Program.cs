@@ -318,7 +318,7 @@ namespace Touch_InCall_Screen_Tweak
 				WriteLog(String.Format("Initial screen state = {0}", currentScreenState.ToString()));
 
 				DeviceStates currentSpeakerphoneState = DeviceStates.Off;
-				PhoneStates phoneState = GetPhoneState(gSensor, lightSensor, currentScreenState);
+				GetPhoneState(gSensor, lightSensor, currentScreenState);
 				long lastRunLoopTicks = DateTime.Now.Ticks;
 				int autoDeviceLockEnabled = 0;
 
@@ -779,7 +779,7 @@ namespace Touch_InCall_Screen_Tweak
 
             DeviceStates deviceState = DeviceStates.Unknown;
             DevicePowerState backlightState = DevicePowerState.Unspecified;
-            int result = GetDevicePower("BKL1:", POWER_NAME | POWER_FORCE, ref backlightState);
+            GetDevicePower("BKL1:", POWER_NAME | POWER_FORCE, ref backlightState);
 
             switch (backlightState)
             {
