@@ -138,8 +138,7 @@ namespace Touch_InCall_Screen_Tweak
 
             private static string GetString(byte[] aData, int Offset, int Length)
             {
-                string s = System.Text.Encoding.Unicode.GetString(aData, Offset, Length);
-                return s;
+                return System.Text.Encoding.Unicode.GetString(aData, Offset, Length);
             }
 
             private static void SetString(byte[] aData, int Offset, string Value)
@@ -335,7 +334,7 @@ namespace Touch_InCall_Screen_Tweak
 
             if (ptr != (IntPtr)INVALID_HANDLE_VALUE)
             {
-                bool retVal = TerminateProcess(ptr, 0);
+                TerminateProcess(ptr, 0);
                 CloseHandle(ptr);
             }
         }
