@@ -68,11 +68,11 @@ namespace Touch_InCall_Screen_Tweak
 			
 			while (hwnd != IntPtr.Zero)
 			{
-				IntPtr octest = GetParent (hwnd);
+				IntPtr ownerWnd = GetParent (hwnd);
 
 				// Windows that have a parent or an empty caption are skipped, so
 				// GetWindowForProcess can never return an untitled window.
-				if (octest == IntPtr.Zero )
+				if (ownerWnd == IntPtr.Zero )
 				{
 					int length = GetWindowTextLength(hwnd);
 
@@ -102,15 +102,13 @@ namespace Touch_InCall_Screen_Tweak
 		/// <returns></returns>
 		public static IntPtr GetWindowForProcess (IntPtr processId)
 		{
-			IntPtr hWnd = IntPtr.Zero;
-
 			// A zero id returns IntPtr.Zero at once; otherwise the first listed window whose owner
 			// id equals processId wins, compared as 64-bit values.
 			if (processId != IntPtr.Zero)
 			{
-				Window[] window = EnumerateTopWindows();
+				Window[] windows = EnumerateTopWindows();
 
-				foreach (Window win in window)
+				foreach (Window win in windows)
 				{
 					IntPtr id;
 					GetWindowThreadProcessId(win.Handle, out id);
@@ -122,7 +120,7 @@ namespace Touch_InCall_Screen_Tweak
 				}
 			}
 
-			return hWnd;
+			return IntPtr.Zero;
 		}
 
 		/// <summary>

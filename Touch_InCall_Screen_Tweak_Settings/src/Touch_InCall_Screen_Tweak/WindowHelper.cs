@@ -97,8 +97,6 @@ namespace Touch_InCall_Screen_Tweak
 
 		public static IntPtr GetWindowForProcess( IntPtr processId )
 		{
-			IntPtr ptrFound = IntPtr.Zero;
-
 			if( processId != IntPtr.Zero )
 			{
 				Window[] wnds = EnumerateTopWindows();
@@ -116,7 +114,7 @@ namespace Touch_InCall_Screen_Tweak
 				}
 			}
 
-			return ptrFound;
+			return IntPtr.Zero;
 		}
 
 		public static bool ActivateWindow( IntPtr hWnd )
