@@ -22,11 +22,6 @@ namespace ResourceLoading
             }
             try
             {
-                SizeF autoScale = new SizeF(0f, 0f);
-                if (inst is ContainerControl)
-                {
-                    autoScale = ((ContainerControl) inst).AutoScaleDimensions;
-                }
                 CultureInfo currentCulture = CultureInfo.CurrentCulture;
                 string name = type.FullName + "." + currentCulture.Name + ".resources";
                 Stream manifestResourceStream = type.Assembly.GetManifestResourceStream(name);
@@ -160,7 +155,7 @@ namespace ResourceLoading
                             object scaleValue = resources.GetObject("$this.AutoScaleDimensions");
                             if (scaleValue is Size)
                             {
-                                ((ContainerControl)inst).AutoScaleDimensions = new SizeF((float)((Size)scaleValue).Width, (float)((Size)scaleValue).Height);
+                                ((ContainerControl)inst).AutoScaleDimensions = new SizeF(((Size)scaleValue).Width, ((Size)scaleValue).Height);
                             }
                         }
                         for (index = 0; index < fields.Length; index++)
